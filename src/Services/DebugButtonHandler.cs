@@ -1,0 +1,50 @@
+using System.Reactive.Disposables;
+using Get.Plugin.AutoAddingPackaging.Interfaces;
+using Resto.Front.Api;
+using Resto.Front.Api.Data.Orders;
+using Resto.Front.Api.Data.Security;
+using Resto.Front.Api.Extensions;
+using Resto.Front.Api.UI;
+
+namespace Get.Plugin.AutoAddingPackaging.Services
+{
+	///<summary>
+	/// Обработчик кнопок и уведомлений от кнопок для отладки
+	///</summary>
+	public class DebugButtonHandler: IButtonsHandler
+	{
+		private readonly IPluginLogger _logger;
+		
+		private readonly ICredentials _credentials;
+		private readonly CompositeDisposable _subscriptions;
+
+		public DebugButtonHandler(IPluginLogger logger)
+		{
+			_logger = logger;
+
+			_credentials = PluginContext.Operations.GetDefaultCredentials();
+
+			var compositeDisposable = new CompositeDisposable()
+			{
+				PluginContext.Operations.AddButtonToOrderEditScreen("Add Origin name", AddOrigineName)
+			};
+
+			_subscriptions = compositeDisposable;
+		}
+
+		private void AddOrigineName((IOrder, IOperationService, IViewManager) tuple)
+		{
+			// The keyboard opens with "Get Kiosk" already filled in. Whatever text the user
+			// confirms becomes the order's origin name.
+			var originName = tuple.Item3.ShowKeyboard("Input Origin name", "Get Kiosk");
+			// The change uses the default credentials fetched in the constructor, not the current
+			// user's.
+			tuple.Item2.ChangeOrderOriginName(originName, tuple.Item1, _credentials);
+		}
+
+		public void Dispose()
+		{
+			_subscriptions?.Dispose();
+		}
+	}
+}
