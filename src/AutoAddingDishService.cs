@@ -14,7 +14,7 @@ namespace Get.Plugin.AutoAddingPackaging
     /// Adds, resizes and removes packaging items on an order according to the plugin's
     /// AutoAddingDishes rules.
     /// </summary>
-    public class AutoAddingDishService : IAutoAddingDishService
+    public class AutoAddingDishService : Interfaces.IAutoAddingDishService
     {
         private readonly IPluginLogger _logger;
         private readonly Resto.Front.Api.Data.Security.ICredentials _credentials;

@@ -39,7 +39,7 @@ namespace Get.Plugin.AutoAddingPackaging
                 }
 
                 DependencyInjectionContainer.Initialize();
-                var autoAddingPackagingTimer = DependencyInjectionContainer.ResolveService<IUpdateAutoAddingPackagingTimer>();
+                var autoAddingPackagingTimer = DependencyInjectionContainer.ResolveService<Interfaces.IUpdateAutoAddingPackagingTimer>();
                 // Blocks the constructor until the first rule load finishes, so AutoAddingDishes
                 // is filled before order handling starts. A failure ends up in the catch and shuts
                 // the plugin down.

@@ -21,16 +21,20 @@ namespace Get.Plugin.AutoAddingPackaging
             // The factory reads PluginContext.Log only on the first resolve.
             services.AddSingleton<IPluginLogger>(_ => new LogWrapper(PluginContext.Log));
 
-            services.AddHttpClient<IApiClient, ApiClient>(client =>
+            services.AddHttpClient<IApiClient, ApiClients.ApiClient>(client =>
             {
                 // new Uri throws here if the setting is empty or not an absolute address. This
                 // runs when ApiClient is created.
                 client.BaseAddress = new Uri(Settings.Default.BaseAddress);
             });
 
-            services.AddSingleton<IAutoAddingDishService, AutoAddingDishService>();
-            services.AddSingleton<IUpdateAutoAddingPackagingTimer, UpdateAutoAddingPackagingTimer>();
+            services.AddSingleton<Interfaces.IAutoAddingDishService, AutoAddingDishService>();
+            services.AddSingleton<Interfaces.IUpdateAutoAddingPackagingTimer, UpdateAutoAddingPackagingTimer>();
+#if DEBUG
+            services.AddSingleton<IButtonsHandler, DebugButtonHandler>();
+#else
             services.AddSingleton<IButtonsHandler, ReleaseButtonHandler>();
+#endif
 
             // Each call replaces the provider, and the earlier singletons are no longer reachable
             // through it.

@@ -37,7 +37,7 @@ namespace Get.Plugin.AutoAddingPackaging
 
         private readonly CompositeDisposable _subscriptions;
         private readonly IPluginLogger _logger = DependencyInjectionContainer.ResolveService<IPluginLogger>();
-        private readonly IAutoAddingDishService _autoAddingDishService = DependencyInjectionContainer.ResolveService<IAutoAddingDishService>();
+        private readonly Interfaces.IAutoAddingDishService _autoAddingDishService = DependencyInjectionContainer.ResolveService<Interfaces.IAutoAddingDishService>();
         private readonly IApiClient _apiClient = DependencyInjectionContainer.ResolveService<IApiClient>();
 
         /// <summary>

@@ -14,7 +14,7 @@ namespace Get.Plugin.AutoAddingPackaging
 	/// <summary>
 	/// Таймер обновления автодобавляемых блюд
 	/// </summary>
-	public class UpdateAutoAddingPackagingTimer : IUpdateAutoAddingPackagingTimer
+	public class UpdateAutoAddingPackagingTimer : Interfaces.IUpdateAutoAddingPackagingTimer
 	{
 		#region Private fields
 

@@ -1,4 +1,5 @@
 using Get.Plugin.AutoAddingPackaging.Dtos;
+using Get.Plugin.AutoAddingPackaging.Interfaces;
 using Get.Plugin.AutoAddingPackaging.Properties;
 using Microsoft.Extensions.DependencyInjection;
 using Newtonsoft.Json;
