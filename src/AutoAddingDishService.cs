@@ -209,7 +209,7 @@ namespace Get.Plugin.AutoAddingPackaging
                                     // give 3 + 1 = 4.
                                     var count1 = itemsByDish.Where(c => !c.Product.UseBalanceForSell).Sum(i => Math.Ceiling(i.Amount)) + itemsByDish.Count(i => i.Product.UseBalanceForSell);
 
-                                    if (itemsByDish == null && addedDishIds.ContainsKey(autoAddingDish.Id))
+                                    if (!itemsByDish.Any() && addedDishIds.ContainsKey(autoAddingDish.Id))
                                     {
                                         var itemToDeleteId = addedDishIds[autoAddingDish.Id];
 
@@ -219,7 +219,7 @@ namespace Get.Plugin.AutoAddingPackaging
                                         {
                                             order = PluginContext.Operations.GetOrderById(orderId);
 
-                                            _logger.Info($"Removing AutoAddingDish: {(itemsToDelete as IOrderProductItem).Product.Name} ({itemToDelete.Id})");
+                                            _logger.Info($"Removing AutoAddingDish: {(itemToDelete as IOrderProductItem).Product.Name} ({itemToDelete.Id})");
 
                                             if (itemToDelete.PrintTime != null)
                                             {
@@ -240,7 +240,7 @@ namespace Get.Plugin.AutoAddingPackaging
                                     else if (itemsByDish?.Count == 0)
                                     {
                                         // With no matching dishes and nothing to remove, the rule
-                                        // is skipped. An item added earlier stays as it is.
+                                        // is skipped.
                                         continue;
                                     }
                                     else if (addedDishIds.TryGetValue(autoAddingDish.Id, out var itemToCheckId))

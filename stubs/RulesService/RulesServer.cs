@@ -16,6 +16,7 @@ namespace RulesService
 
 		private readonly HttpListener _listener = new HttpListener();
 		private readonly string _folder;
+		private volatile bool _stopped;
 
 		public RulesServer(string prefix, string folder)
 		{
@@ -34,7 +35,7 @@ namespace RulesService
 				{
 					context = _listener.GetContext();
 				}
-				catch (Exception) when (!_listener.IsListening)
+				catch (Exception) when (_stopped)
 				{
 					return;
 				}
@@ -68,7 +69,11 @@ namespace RulesService
 			context.Response.Close(Encoding.UTF8.GetBytes(body), false);
 		}
 
-		public void Dispose() => _listener.Close();
+		public void Dispose()
+		{
+			_stopped = true;
+			_listener.Close();
+		}
 	}
 
 	public static class Program
