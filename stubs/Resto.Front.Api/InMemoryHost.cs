@@ -40,12 +40,10 @@ namespace Resto.Front.Api
 		/// <summary>What the keyboard answers when the plug-in opens it.</summary>
 		public string KeyboardAnswer { get; set; }
 		public (string Title, string InitialText) KeyboardShown { get; private set; }
-		public string ShutdownReason { get; private set; }
 		public bool ShutdownRequested { get; private set; }
 
 		public IReadOnlyList<string> LogLines { get { lock (_log) return _log.ToArray(); } }
 		public IReadOnlyList<(string Kind, string Text)> Messages { get { lock (_messages) return _messages.ToArray(); } }
-		public IReadOnlyCollection<string> PluginsMenuButtons => _pluginsMenu.Keys;
 		public IReadOnlyCollection<string> OrderEditScreenButtons => _orderEditScreen.Keys;
 
 		public void PrintBill(Order order) => _beforeOrderBill.OnNext((order, this, this, this));
@@ -57,7 +55,6 @@ namespace Resto.Front.Api
 		{
 			Write("SHUTDOWN", reason);
 			ShutdownRequested = true;
-			ShutdownReason = reason;
 		}
 
 		private void Write(string level, string message)
