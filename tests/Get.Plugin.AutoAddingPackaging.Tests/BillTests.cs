@@ -46,19 +46,6 @@ namespace Get.Plugin.AutoAddingPackaging.Tests
 				DishId = dish?.Id, ScaleId = scale?.Id, DishSizeId = dishSize?.Id, AddingDishSizeId = addingSize?.Id
 			};
 
-		private Order NewOrder(OrderServiceTypes? service, params (Product Product, decimal Amount, IProductSize Size)[] dishes)
-		{
-			var order = new Order
-			{
-				Number = Host.Orders.Count + 1,
-				OrderType = service == null ? null : new OrderType { Name = service.ToString(), OrderServiceType = service.Value }
-			};
-			foreach (var (product, amount, size) in dishes)
-				order.Items.Add(new OrderProductItem { Product = product, Amount = amount, Size = size });
-			Host.Orders.Add(order);
-			return order;
-		}
-
 		/// <summary>The order's live packaging items, as "name amount" sorted by name.</summary>
 		private string Packaging(Order order) => string.Join(", ", order.Items
 			.Where(i => !i.Deleted && new[] { _bag, _box, _lid, _napkin, _cup }.Contains(i.Product))

@@ -8,6 +8,8 @@ using Get.Plugin.AutoAddingPackaging.Dtos;
 using Get.Plugin.AutoAddingPackaging.Properties;
 using Newtonsoft.Json;
 using Resto.Front.Api;
+using Resto.Front.Api.Data.Assortment;
+using Resto.Front.Api.Data.Organization;
 using RulesService;
 using Xunit;
 
@@ -46,6 +48,19 @@ namespace Get.Plugin.AutoAddingPackaging.Tests
 			// The started timer loads the rules once more at once: let it finish before the test goes on.
 			if (!Host.ShutdownRequested)
 				WaitFor(() => Host.LogLines.Count(l => l.EndsWith("Auto adding dishes successfully updated!")) == 2);
+		}
+
+		protected Order NewOrder(OrderServiceTypes? service, params (Product Product, decimal Amount, IProductSize Size)[] dishes)
+		{
+			var order = new Order
+			{
+				Number = Host.Orders.Count + 1,
+				OrderType = service == null ? null : new OrderType { Name = service.ToString(), OrderServiceType = service.Value }
+			};
+			foreach (var (product, amount, size) in dishes)
+				order.Items.Add(new OrderProductItem { Product = product, Amount = amount, Size = size });
+			Host.Orders.Add(order);
+			return order;
 		}
 
 		protected static bool WaitFor(Func<bool> condition)

@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Net.Http;
+using System.Threading.Tasks;
 using Get.Plugin.AutoAddingPackaging.Dtos;
 using Get.Plugin.AutoAddingPackaging.Interfaces;
 using Get.Plugin.AutoAddingPackaging.Properties;
@@ -77,14 +78,14 @@ namespace Get.Plugin.AutoAddingPackaging.Tests
 		}
 
 		[Fact]
-		public void Timer_LoadsAtStartAndOnEachDoWork()
+		public async Task Timer_LoadsAtStartAndOnEachDoWork()
 		{
 			WriteRules(Rule(1));
 			StartPlugin();
 			Assert.Equal(2, Host.LogLines.Count(l => l == "INFO Trying to update auto adding dishes.."));
 			WriteRules(Rule(4));
 
-			DependencyInjectionContainer.ResolveService<Interfaces.IUpdateAutoAddingPackagingTimer>().DoWorkAsync().Wait();
+			await DependencyInjectionContainer.ResolveService<Interfaces.IUpdateAutoAddingPackagingTimer>().DoWorkAsync();
 
 			Assert.Equal(new[] { 4 }, RuleIds);
 		}
@@ -92,13 +93,13 @@ namespace Get.Plugin.AutoAddingPackaging.Tests
 		[Theory]
 		[InlineData("settings/{1}", "Неверный формат запроса. Работа плагина будет завершена", typeof(FormatException))]
 		[InlineData("missing/{0}", ReloadFailed, typeof(HttpRequestException))]
-		public void Timer_DoWorkFailure_ReportsShutsDownAndRethrows(string endpoint, string message, Type exception)
+		public async Task Timer_DoWorkFailure_ReportsShutsDownAndRethrows(string endpoint, string message, Type exception)
 		{
 			WriteRules(Rule(1));
 			StartPlugin();
 			Settings.Default["Endpoint"] = endpoint;
 
-			var thrown = Record.Exception(() => DependencyInjectionContainer.ResolveService<Interfaces.IUpdateAutoAddingPackagingTimer>().DoWorkAsync().GetAwaiter().GetResult());
+			var thrown = await Record.ExceptionAsync(() => DependencyInjectionContainer.ResolveService<Interfaces.IUpdateAutoAddingPackagingTimer>().DoWorkAsync());
 
 			Assert.IsType(exception, thrown);
 			Assert.True(HasMessage("ERROR", message));
@@ -119,26 +120,26 @@ namespace Get.Plugin.AutoAddingPackaging.Tests
 		}
 
 		[Fact]
-		public void ApiClient_LoadsRulesFromRawData()
+		public async Task ApiClient_LoadsRulesFromRawData()
 		{
 			var scale = Guid.NewGuid();
 			WriteRules(new AutoAddingDish { Id = 9, Type = AutoAddingDishType.ForScale, ScaleId = scale, Amount = 1.5m, Inside = true, ForEveryDish = true });
 			DependencyInjectionContainer.Initialize();
 
-			var rule = DependencyInjectionContainer.ResolveService<IApiClient>().LoadAutoAddingPackagingSettingsAsync().Result.Single();
+			var rule = (await DependencyInjectionContainer.ResolveService<IApiClient>().LoadAutoAddingPackagingSettingsAsync()).Single();
 
 			Assert.Equal((9, AutoAddingDishType.ForScale, scale, 1.5m, true, true), (rule.Id, rule.Type, rule.ScaleId.Value, rule.Amount, rule.Inside, rule.ForEveryDish.Value));
 		}
 
 		[Fact]
-		public void ApiClient_EmptyUrlOrFailedStatus_ThrowsAndLogs()
+		public async Task ApiClient_EmptyUrlOrFailedStatus_ThrowsAndLogs()
 		{
 			DependencyInjectionContainer.Initialize();
 			var client = DependencyInjectionContainer.ResolveService<IApiClient>();
 
-			Assert.Throws<ArgumentNullException>(() => client.GetAsync<SettingsResponse>(" ").GetAwaiter().GetResult());
+			await Assert.ThrowsAsync<ArgumentNullException>(() => client.GetAsync<SettingsResponse>(" "));
 			Assert.Contains(Host.LogLines, l => l.StartsWith("ERROR Got unexpected error in GetAsync: System.ArgumentNullException"));
-			Assert.Throws<HttpRequestException>(() => client.GetAsync<SettingsResponse>($"settings/{Department}").GetAwaiter().GetResult());
+			await Assert.ThrowsAsync<HttpRequestException>(() => client.GetAsync<SettingsResponse>($"settings/{Department}"));
 			Assert.Contains("ERROR Request failed. Status Code: NotFound, Reason: Not Found", Host.LogLines);
 			Assert.Contains(Host.LogLines, l => l.StartsWith("ERROR Got unexpected error in GetAsync: System.Net.Http.HttpRequestException"));
 		}

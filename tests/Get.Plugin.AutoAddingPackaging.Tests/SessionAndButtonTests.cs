@@ -17,20 +17,13 @@ namespace Get.Plugin.AutoAddingPackaging.Tests
 			WriteRules(new AutoAddingDish { Id = 1, AddingDishId = _bag.Id, Amount = 1, Type = AutoAddingDishType.ForOrder, Inside = true });
 		}
 
-		private Order NewOrder()
-		{
-			var order = new Order { Number = Host.Orders.Count + 1 };
-			Host.Orders.Add(order);
-			return order;
-		}
-
 		[Fact]
 		public void CafeSessionClosing_KeepsOnlyOpenOrdersAsHandled()
 		{
 			StartPlugin();
-			var open = NewOrder();
-			var closed = NewOrder();
-			var deleted = NewOrder();
+			var open = NewOrder(null);
+			var closed = NewOrder(null);
+			var deleted = NewOrder(null);
 			foreach (var order in new[] { open, closed, deleted })
 				Host.PrintBill(order);
 			closed.Status = OrderStatus.Closed;
@@ -49,7 +42,7 @@ namespace Get.Plugin.AutoAddingPackaging.Tests
 		{
 			Settings.Default["IncludedOrderOriginNames"] = new StringCollection { "web" };
 			StartPlugin();
-			var order = NewOrder();
+			var order = NewOrder(null);
 #if DEBUG
 			Host.KeyboardAnswer = "GetKiosk";
 
