@@ -108,13 +108,13 @@ namespace Resto.Front.Api
 
 		public IDisposable AddButtonToPluginsMenu(string caption, Action<(IViewManager vm, IReceiptPrinter printer)> callback)
 		{
-			_pluginsMenu.Add(caption, t => callback(t));
+			_pluginsMenu.Add(caption, callback);
 			return Disposable.Create(() => _pluginsMenu.Remove(caption));
 		}
 
 		public IDisposable AddButtonToOrderEditScreen(string caption, Action<(IOrder order, IOperationService os, IViewManager vm)> callback)
 		{
-			_orderEditScreen.Add(caption, t => callback(t));
+			_orderEditScreen.Add(caption, callback);
 			return Disposable.Create(() => _orderEditScreen.Remove(caption));
 		}
 
