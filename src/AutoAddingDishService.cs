@@ -103,6 +103,12 @@ namespace Get.Plugin.AutoAddingPackaging
 
                                     var dish = itemsByScale.ToList();
 
+                                    // An item deleted from the order by hand is forgotten, so it
+                                    // is added again or there is nothing left to remove.
+                                    if (addedDishIds.TryGetValue(autoAddingDish.Id, out var addedScaleItemId) && addedScaleItemId != Guid.Empty &&
+                                        !PluginContext.Operations.GetOrderById(orderId).Items.Any(x => x.Id == addedScaleItemId && !x.Deleted))
+                                        addedDishIds.Remove(autoAddingDish.Id);
+
                                     if (dish == null || !dish.Any())
                                     {
                                         // No matching dishes remain, so the item this rule added
@@ -149,12 +155,11 @@ namespace Get.Plugin.AutoAddingPackaging
                                             order = PluginContext.Operations.GetOrderById(orderId);
                                             var itemToCheck =
                                                 order.Items.FirstOrDefault(x => x.Id == itemToCheckId);
-                                            // When the item already exists, the target uses the
-                                            // raw summed amounts with no rounding. For example,
-                                            // the same 0.5 and 1.2 give 1.7, and the amount is
-                                            // changed only when it differs from this.
+                                            // When the item already exists, the target rounds up
+                                            // each amount as on the first add below, and the
+                                            // amount is changed only when it differs from this.
                                             var count = autoAddingDish.ForEveryDish.Value
-                                                ? autoAddingDish.Amount * dish.Sum(x => x.Amount)
+                                                ? autoAddingDish.Amount * dish.Sum(x => Math.Ceiling(x.Amount))
                                                 : autoAddingDish.Amount;
                                             // The order is read again just before the change so
                                             // the amount edit targets the latest order state.
@@ -208,6 +213,12 @@ namespace Get.Plugin.AutoAddingPackaging
                                     // For example, a 2.3 portion dish plus a 0.45 weighed dish
                                     // give 3 + 1 = 4.
                                     var count1 = itemsByDish.Where(c => !c.Product.UseBalanceForSell).Sum(i => Math.Ceiling(i.Amount)) + itemsByDish.Count(i => i.Product.UseBalanceForSell);
+
+                                    // An item deleted from the order by hand is forgotten, as for
+                                    // ForScale.
+                                    if (addedDishIds.TryGetValue(autoAddingDish.Id, out var addedDishItemId) && addedDishItemId != Guid.Empty &&
+                                        !PluginContext.Operations.GetOrderById(orderId).Items.Any(x => x.Id == addedDishItemId && !x.Deleted))
+                                        addedDishIds.Remove(autoAddingDish.Id);
 
                                     if (!itemsByDish.Any() && addedDishIds.ContainsKey(autoAddingDish.Id))
                                     {

@@ -35,8 +35,9 @@ namespace Get.Plugin.AutoAddingPackaging.Services
 		private void AddOrigineName((IOrder, IOperationService, IViewManager) tuple)
 		{
 			// The keyboard opens with "Get Kiosk" already filled in. Whatever text the user
-			// confirms becomes the order's origin name.
+			// confirms becomes the order's origin name; a cancelled keyboard changes nothing.
 			var originName = tuple.Item3.ShowKeyboard("Input Origin name", "Get Kiosk");
+			if (originName == null) return;
 			// The change uses the default credentials fetched in the constructor, not the current
 			// user's.
 			tuple.Item2.ChangeOrderOriginName(originName, tuple.Item1, _credentials);

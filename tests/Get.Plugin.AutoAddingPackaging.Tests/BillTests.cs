@@ -194,13 +194,33 @@ namespace Get.Plugin.AutoAddingPackaging.Tests
 
 			HandleAgain(order);
 
-			Assert.Equal("box 2, lid 1.7", Packaging(order));
+			Assert.Equal("box 2, lid 3", Packaging(order));
+
+			order.Items.RemoveAll(i => i.Product == _lid || i.Product == _box);
+			HandleAgain(order);
+
+			Assert.Equal("box 2, lid 3", Packaging(order));
 
 			order.Items.RemoveAll(i => i.Product == _drink || i.Product == _burger);
 			HandleAgain(order);
 
 			Assert.Empty(order.Items);
 			Assert.Equal("{}", Host.TryGetCustomData($"AutoAddingPackagingPlugin{order.Id}"));
+		}
+
+		[Fact]
+		public void CalledAgain_ScalePackagingDeletedByHandWithItsDishes_IsForgotten()
+		{
+			WriteRules(Rule(1, AutoAddingDishType.ForScale, _lid, 1, scale: _cups));
+			StartPlugin();
+			var order = NewOrder(OrderServiceTypes.Takeaway, (_drink, 1, Small));
+			Host.PrintBill(order);
+			order.Items.Clear();
+
+			HandleAgain(order);
+
+			Assert.Equal("{}", Host.TryGetCustomData($"AutoAddingPackagingPlugin{order.Id}"));
+			Assert.DoesNotContain(Host.Messages, m => m.Kind == "ERROR");
 		}
 
 		[Fact]
