@@ -61,6 +61,13 @@ namespace Get.Plugin.AutoAddingPackaging
                     {
                         if (product != null)
                         {
+                            // A ForScale or ForDish item deleted from the order by hand is
+                            // forgotten, so it is added again or there is nothing left to remove.
+                            if (autoAddingDish.Type != AutoAddingDishType.ForOrder &&
+                                addedDishIds.TryGetValue(autoAddingDish.Id, out var addedItemId) && addedItemId != Guid.Empty &&
+                                !PluginContext.Operations.GetOrderById(orderId).Items.Any(x => x.Id == addedItemId && !x.Deleted))
+                                addedDishIds.Remove(autoAddingDish.Id);
+
                             switch (autoAddingDish.Type)
                             {
                                 case AutoAddingDishType.ForOrder:
@@ -102,12 +109,6 @@ namespace Get.Plugin.AutoAddingPackaging
                                     }
 
                                     var dish = itemsByScale.ToList();
-
-                                    // An item deleted from the order by hand is forgotten, so it
-                                    // is added again or there is nothing left to remove.
-                                    if (addedDishIds.TryGetValue(autoAddingDish.Id, out var addedScaleItemId) && addedScaleItemId != Guid.Empty &&
-                                        !PluginContext.Operations.GetOrderById(orderId).Items.Any(x => x.Id == addedScaleItemId && !x.Deleted))
-                                        addedDishIds.Remove(autoAddingDish.Id);
 
                                     if (dish == null || !dish.Any())
                                     {
@@ -213,12 +214,6 @@ namespace Get.Plugin.AutoAddingPackaging
                                     // For example, a 2.3 portion dish plus a 0.45 weighed dish
                                     // give 3 + 1 = 4.
                                     var count1 = itemsByDish.Where(c => !c.Product.UseBalanceForSell).Sum(i => Math.Ceiling(i.Amount)) + itemsByDish.Count(i => i.Product.UseBalanceForSell);
-
-                                    // An item deleted from the order by hand is forgotten, as for
-                                    // ForScale.
-                                    if (addedDishIds.TryGetValue(autoAddingDish.Id, out var addedDishItemId) && addedDishItemId != Guid.Empty &&
-                                        !PluginContext.Operations.GetOrderById(orderId).Items.Any(x => x.Id == addedDishItemId && !x.Deleted))
-                                        addedDishIds.Remove(autoAddingDish.Id);
 
                                     if (!itemsByDish.Any() && addedDishIds.ContainsKey(autoAddingDish.Id))
                                     {
