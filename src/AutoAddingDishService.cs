@@ -108,9 +108,7 @@ namespace Get.Plugin.AutoAddingPackaging
                                         itemsByScale = items.Where(x => x.Size != null).Where(i => autoAddingDish.DishSizeId.HasValue && i.Size.Id.Equals(autoAddingDish.DishSizeId)).ToList();
                                     }
 
-                                    var dish = itemsByScale.ToList();
-
-                                    if (dish == null || !dish.Any())
+                                    if (!itemsByScale.Any())
                                     {
                                         // No matching dishes remain, so the item this rule added
                                         // earlier is removed and its map entry dropped.
@@ -132,11 +130,11 @@ namespace Get.Plugin.AutoAddingPackaging
                                             // active.
                                             if (itemToDelete.PrintTime != null)
                                             {
-                                                var writeoffType = PluginContext.Operations.GetActiveRemovalTypes().First(x =>
-                                                    x.WriteoffType == Resto.Front.Api.Data.Orders.WriteoffType.None);
+                                                var removalType = PluginContext.Operations.GetActiveRemovalTypes().First(x =>
+                                                    x.WriteoffType == WriteoffType.None);
 
                                                 operationService.DeletePrintedOrderItems("Order changed from kiosk",
-                                                    WriteoffOptions.WithoutWriteoff(writeoffType), order,
+                                                    WriteoffOptions.WithoutWriteoff(removalType), order,
                                                     new List<IOrderRootItem> { itemToDelete }, _credentials);
                                             }
                                             else
@@ -147,7 +145,7 @@ namespace Get.Plugin.AutoAddingPackaging
                                             addedDishIds.Remove(autoAddingDish.Id);
                                         }
                                     }
-                                    else if (dish.Any())
+                                    else
                                     {
                                         if (addedDishIds.TryGetValue(autoAddingDish.Id, out var itemToCheckId))
                                         {
@@ -160,7 +158,7 @@ namespace Get.Plugin.AutoAddingPackaging
                                             // each amount as on the first add below, and the
                                             // amount is changed only when it differs from this.
                                             var count = autoAddingDish.ForEveryDish.Value
-                                                ? autoAddingDish.Amount * dish.Sum(x => Math.Ceiling(x.Amount))
+                                                ? autoAddingDish.Amount * itemsByScale.Sum(x => Math.Ceiling(x.Amount))
                                                 : autoAddingDish.Amount;
                                             // The order is read again just before the change so
                                             // the amount edit targets the latest order state.
@@ -177,7 +175,7 @@ namespace Get.Plugin.AutoAddingPackaging
                                             // On the first add, each matching dish's amount is
                                             // rounded up before summing. For example, amounts 0.5
                                             // and 1.2 with rule Amount 1 give 1 + 2 = 3 items.
-                                            var cookingAmount = dish.Sum(x => Math.Ceiling(x.Amount));
+                                            var cookingAmount = itemsByScale.Sum(x => Math.Ceiling(x.Amount));
                                             var amount = autoAddingDish.ForEveryDish.Value
                                                 ? autoAddingDish.Amount * cookingAmount
                                                 : autoAddingDish.Amount;
@@ -213,7 +211,7 @@ namespace Get.Plugin.AutoAddingPackaging
                                     // whatever their amount. Other dishes round their amount up.
                                     // For example, a 2.3 portion dish plus a 0.45 weighed dish
                                     // give 3 + 1 = 4.
-                                    var count1 = itemsByDish.Where(c => !c.Product.UseBalanceForSell).Sum(i => Math.Ceiling(i.Amount)) + itemsByDish.Count(i => i.Product.UseBalanceForSell);
+                                    var dishCount = itemsByDish.Where(c => !c.Product.UseBalanceForSell).Sum(i => Math.Ceiling(i.Amount)) + itemsByDish.Count(i => i.Product.UseBalanceForSell);
 
                                     if (!itemsByDish.Any() && addedDishIds.ContainsKey(autoAddingDish.Id))
                                     {
@@ -229,10 +227,10 @@ namespace Get.Plugin.AutoAddingPackaging
 
                                             if (itemToDelete.PrintTime != null)
                                             {
-                                                var writeoffType = PluginContext.Operations.GetActiveRemovalTypes().First(x =>
-                                                    x.WriteoffType == Resto.Front.Api.Data.Orders.WriteoffType.None);
+                                                var removalType = PluginContext.Operations.GetActiveRemovalTypes().First(x =>
+                                                    x.WriteoffType == WriteoffType.None);
                                                 operationService.DeletePrintedOrderItems("Auto adding dishes changed",
-                                                    WriteoffOptions.WithoutWriteoff(writeoffType), order,
+                                                    WriteoffOptions.WithoutWriteoff(removalType), order,
                                                     new List<IOrderRootItem> { itemToDelete }, _credentials);
                                             }
                                             else
@@ -243,7 +241,7 @@ namespace Get.Plugin.AutoAddingPackaging
 
                                         addedDishIds.Remove(autoAddingDish.Id);
                                     }
-                                    else if (itemsByDish?.Count == 0)
+                                    else if (itemsByDish.Count == 0)
                                     {
                                         // With no matching dishes and nothing to remove, the rule
                                         // is skipped.
@@ -257,7 +255,7 @@ namespace Get.Plugin.AutoAddingPackaging
                                         var itemToCheck =
                                             order.Items.FirstOrDefault(x => x.Id == itemToCheckId);
                                         var count = autoAddingDish.ForEveryDish.Value
-                                            ? autoAddingDish.Amount * count1
+                                            ? autoAddingDish.Amount * dishCount
                                             : autoAddingDish.Amount;
                                         // The order is read again just before the amount change.
                                         order = PluginContext.Operations.GetOrderById(orderId);
@@ -270,7 +268,7 @@ namespace Get.Plugin.AutoAddingPackaging
                                     else
                                     {
                                         var count = autoAddingDish.ForEveryDish.Value
-                                            ? autoAddingDish.Amount * count1
+                                            ? autoAddingDish.Amount * dishCount
                                             : autoAddingDish.Amount;
                                         var autoAddingForDishItemId = AddAutoAddingDish(operationService, orderId, product, autoAddingDish.AddingDishSizeId, count, autoAddingDish.Type);
                                         if (autoAddingForDishItemId != Guid.Empty)
@@ -336,7 +334,7 @@ namespace Get.Plugin.AutoAddingPackaging
         {
             var order = PluginContext.Operations.GetOrderById(orderId);
             var editSession = operationService.CreateEditSession();
-            var guid = Guid.Empty;
+            var addedItemId = Guid.Empty;
             Resto.Front.Api.Data.Assortment.IProductSize size = null;
             if (product.Scale != null)
             {
@@ -362,11 +360,11 @@ namespace Get.Plugin.AutoAddingPackaging
                 order = PluginContext.Operations.GetOrderById(orderId);
                 // The item goes to the first guest with no course.
                 var orderProductItemStub = editSession.AddOrderProductItem(amount, product, order,
-                    order.Guests.First(), size, Resto.Front.Api.Data.Orders.OrderItemCourse.NoCourse);
+                    order.Guests.First(), size, OrderItemCourse.NoCourse);
 
                 // SubmitChanges resolves the stub to the real order item, whose Id is what gets
                 // stored in the map.
-                guid = operationService.SubmitChanges(editSession, _credentials).Get(orderProductItemStub).Id;
+                addedItemId = operationService.SubmitChanges(editSession, _credentials).Get(orderProductItemStub).Id;
                 _logger.Info(
                     $"Added auto adding dish [{autoAddingDishType}]: {product.Name}('{product.Id}') of count {amount} to order number: {order.Number} id: {order.Id}");
             }
@@ -379,7 +377,7 @@ namespace Get.Plugin.AutoAddingPackaging
                     $"Unsupported AddingDishType of auto adding dish [{autoAddingDishType}]: {product.Name}('{product.Id}') of count {amount} - template is not supported!");
             }
 
-            return guid;
+            return addedItemId;
         }
     }
 }
