@@ -58,28 +58,26 @@ namespace Get.Plugin.AutoAddingPackaging
             // All configured names are lowercased so the later comparisons with order type and
             // origin names ignore case.
             _excludedOrderOriginNames = Settings.Default.ExcludedOrderOriginNames.Cast<string>().Select(o => o.ToLower());
-            _includedOrderTypes = Settings.Default.IncludedOrderTypes.Cast<string>().Select(o => o.ToLower());;
+            _includedOrderTypes = Settings.Default.IncludedOrderTypes.Cast<string>().Select(o => o.ToLower());
             _includedOrderOriginNames = Settings.Default.IncludedOrderOriginNames.Cast<string>().Select(o => o.ToLower());
             // Append builds a new sequence, so the result must be assigned back for the kiosk name
             // to take effect.
             _includedOrderOriginNames = _includedOrderOriginNames.Append(GetKioskDefaultOrderOriginName.ToLower());
             
-            var compositeDisposable = new CompositeDisposable();
+            _subscriptions = new CompositeDisposable();
             
             // The bill, session closing and menu button subscriptions are all held in one
             // CompositeDisposable, so Dispose removes them together.
-            compositeDisposable.Add(PluginContext.Notifications.BeforeOrderBill.Subscribe(HandleBeforeOrderBill));
-            compositeDisposable.Add(PluginContext.Notifications.CafeSessionClosing.Subscribe(HandleCafeSessionClosing));
-            compositeDisposable.Add(PluginContext.Operations.AddButtonToPluginsMenu("AutoAddingPackagingPlugin Обновить список автодобавляемых блюд", OnUpdateAutoAddingDishButtonPressed));
-
-            _subscriptions = compositeDisposable;
+            _subscriptions.Add(PluginContext.Notifications.BeforeOrderBill.Subscribe(HandleBeforeOrderBill));
+            _subscriptions.Add(PluginContext.Notifications.CafeSessionClosing.Subscribe(HandleCafeSessionClosing));
+            _subscriptions.Add(PluginContext.Operations.AddButtonToPluginsMenu("AutoAddingPackagingPlugin Обновить список автодобавляемых блюд", OnUpdateAutoAddingDishButtonPressed));
         }
 
         /// <summary>
         /// Обрабатывает нажатие на кнопку обновить список автодобавляемых блюд
         /// </summary>
         private async void OnUpdateAutoAddingDishButtonPressed(
-            (IViewManager, IReceiptPrinter) contex)
+            (IViewManager, IReceiptPrinter) context)
         {
             // async void, so any exception that escapes this method cannot be observed by a
             // caller. Every failure is handled here.

@@ -24,15 +24,13 @@ namespace Get.Plugin.AutoAddingPackaging.Services
 
 			_credentials = PluginContext.Operations.GetDefaultCredentials();
 
-			var compositeDisposable = new CompositeDisposable()
+			_subscriptions = new CompositeDisposable
 			{
-				PluginContext.Operations.AddButtonToOrderEditScreen("Add Origin name", AddOrigineName)
+				PluginContext.Operations.AddButtonToOrderEditScreen("Add Origin name", AddOriginName)
 			};
-
-			_subscriptions = compositeDisposable;
 		}
 
-		private void AddOrigineName((IOrder, IOperationService, IViewManager) tuple)
+		private void AddOriginName((IOrder, IOperationService, IViewManager) tuple)
 		{
 			// The keyboard opens with "Get Kiosk" already filled in. Whatever text the user
 			// confirms becomes the order's origin name; a cancelled keyboard changes nothing.
