@@ -28,7 +28,6 @@ namespace Get.Plugin.AutoAddingPackaging
         {
             try
             {
-                _ = Properties.Settings.Default.OrganizationId;
                 // Guid.Empty in settings means no override, so the host department id stays in
                 // use.
                 if (!Properties.Settings.Default.OrganizationId.Equals(Guid.Empty))
