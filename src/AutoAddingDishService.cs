@@ -108,6 +108,11 @@ namespace Get.Plugin.AutoAddingPackaging
                                         itemsByScale = items.Where(x => x.Size != null).Where(i => autoAddingDish.DishSizeId.HasValue && i.Size.Id.Equals(autoAddingDish.DishSizeId)).ToList();
                                     }
 
+                                    // Each matching dish's amount is rounded up before
+                                    // summing. For example, amounts 0.5 and 1.2 with rule
+                                    // Amount 1 give 1 + 2 = 3 items.
+                                    var cookingAmount = itemsByScale.Sum(x => Math.Ceiling(x.Amount));
+
                                     if (!itemsByScale.Any())
                                     {
                                         // No matching dishes remain, so the item this rule added
@@ -154,11 +159,10 @@ namespace Get.Plugin.AutoAddingPackaging
                                             order = PluginContext.Operations.GetOrderById(orderId);
                                             var itemToCheck =
                                                 order.Items.FirstOrDefault(x => x.Id == itemToCheckId);
-                                            // When the item already exists, the target rounds up
-                                            // each amount as on the first add below, and the
-                                            // amount is changed only when it differs from this.
+                                            // When the item already exists, its amount is changed
+                                            // only when it differs from the target.
                                             var count = autoAddingDish.ForEveryDish.Value
-                                                ? autoAddingDish.Amount * itemsByScale.Sum(x => Math.Ceiling(x.Amount))
+                                                ? autoAddingDish.Amount * cookingAmount
                                                 : autoAddingDish.Amount;
                                             // The order is read again just before the change so
                                             // the amount edit targets the latest order state.
@@ -172,10 +176,6 @@ namespace Get.Plugin.AutoAddingPackaging
                                         }
                                         else
                                         {
-                                            // On the first add, each matching dish's amount is
-                                            // rounded up before summing. For example, amounts 0.5
-                                            // and 1.2 with rule Amount 1 give 1 + 2 = 3 items.
-                                            var cookingAmount = itemsByScale.Sum(x => Math.Ceiling(x.Amount));
                                             var amount = autoAddingDish.ForEveryDish.Value
                                                 ? autoAddingDish.Amount * cookingAmount
                                                 : autoAddingDish.Amount;
